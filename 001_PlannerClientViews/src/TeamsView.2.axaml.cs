@@ -1,0 +1,159 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using AtomUI.Theme.Resources;
+using Planner.Client.Controls;
+using Planner.Client.ViewModels;
+using Avatar = AtomUI.Controls.Avatar;
+using AvatarShape = AtomUI.Controls.AvatarShape;
+using AtomButton = AtomUI.Desktop.Controls.Button;
+using AtomComboBox = AtomUI.Desktop.Controls.ComboBox;
+using AtomToolTip = AtomUI.Desktop.Controls.ToolTip;
+using ButtonType = AtomUI.Desktop.Controls.ButtonType;
+using PopupConfirm = AtomUI.Desktop.Controls.PopupConfirm;
+using PopupConfirmStatus = AtomUI.Desktop.Controls.PopupConfirmStatus;
+
+namespace Planner.Client.Views;
+
+public partial class TeamsView : UserControl
+{
+    public TeamsView() => InitializeComponent();
+
+    /// <summary>
+    /// Every binding here is relative to the member item's DataContext, which the row inherits from
+    /// its host.
+    /// </summary>
+    private Control BuildMemberRow()
+    {
+        var row = new StackPanel { Margin = new Thickness(0, 0, 0, 4) };
+
+        // Fixed width is 168 + 28 + 28 + 3 × 7 spacing = 245, and the identity column takes
+        // whatever is left.
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,168,28,28"),
+            ColumnSpacing = 7
+        };
+        row.Children.Add(grid);
+
+        var identity = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("Auto,*"),
+            ColumnSpacing = 8
+        };
+        Grid.SetColumn(identity, 0);
+        grid.Children.Add(identity);
+
+        var avatar = new Avatar
+        {
+            Shape = AvatarShape.Circle,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        avatar.Classes.Add("md");
+        avatar.Bind(Avatar.TextProperty, new Binding("Initials"));
+        Grid.SetColumn(avatar, 0);
+        identity.Children.Add(avatar);
+
+        var names = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(names, 1);
+        identity.Children.Add(names);
+
+        var displayName = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        displayName.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        names.Children.Add(displayName);
+
+        var caption = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        caption.Classes.Add("caption");
+        caption.Bind(TextBlock.TextProperty, new Binding("Email"));
+        names.Children.Add(caption);
+
+        var roleBox = new AtomComboBox
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Center,
+            ItemTemplate = new FuncDataTemplate<TeamRoleOption>((option, _) => BuildRoleOptionItem(option))
+        };
+        Grid.SetColumn(roleBox, 1);
+        roleBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("RoleOptions"));
+        roleBox.Bind(AtomComboBox.SelectedItemProperty, new Binding("SelectedRole"));
+        // The current user can neither change their own role nor remove themselves, because both
+        // controls are disabled for that row.
+        roleBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsCurrentUser"));
+        grid.Children.Add(roleBox);
+
+        var saveButton = new AtomButton
+        {
+            ButtonType = ButtonType.Text,
+            Padding = new Thickness(4, 0, 4, 0)
+        };
+        saveButton.Classes.Add("tool");
+        Grid.SetColumn(saveButton, 2);
+        saveButton.Bind(AtomButton.CommandProperty, new Binding("SaveRoleCommand"));
+        // The save button stays hidden until the selected role differs.
+        saveButton.Bind(Visual.IsVisibleProperty, new Binding("IsRoleChanged"));
+        AtomToolTip.SetTip(saveButton, "Save this role");
+        var saveIcon = new Icon { Size = 14 };
+        // The row's DataContext is the member, so the shared icon is read from the enclosing
+        // view's DataContext instead.
+        saveIcon.Bind(Icon.DataProperty, new Binding("DataContext.SaveIcon")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+        });
+        saveButton.Content = saveIcon;
+        grid.Children.Add(saveButton);
+
+        var removeConfirm = new PopupConfirm
+        {
+            Title = "Remove from this team?",
+            ConfirmContent = "The account is untouched, and everything they wrote here stays.",
+            OkText = "Remove",
+            CancelText = "Keep",
+            ConfirmStatus = PopupConfirmStatus.Warning
+        };
+        Grid.SetColumn(removeConfirm, 3);
+        // Direct and Bubble are both registered so the Confirmed event is caught whether it is
+        // raised on the confirm itself or bubbles up from inside it.
+        removeConfirm.AddHandler(PopupConfirm.ConfirmedEvent,
+            new EventHandler<RoutedEventArgs>(OnRemoveMemberConfirmed),
+            RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        grid.Children.Add(removeConfirm);
+
+        var removeButton = new AtomButton
+        {
+            ButtonType = ButtonType.Text,
+            Padding = new Thickness(4, 0, 4, 0)
+        };
+        removeButton.Classes.Add("tool");
+        removeButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsCurrentUser"));
+        AtomToolTip.SetTip(removeButton, "Remove from the team");
+        var removeIcon = new Icon { Size = 14 };
+        removeIcon.Bind(Icon.DataProperty, new Binding("DataContext.RemoveIcon")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+        });
+        removeButton.Content = removeIcon;
+        // The button has no command of its own; clicking it opens the confirmation, and removal
+        // happens only after OK.
+        removeConfirm.Content = removeButton;
+
+        var roleError = new TextBlock
+        {
+            Margin = new Thickness(0, 3, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        };
+        roleError.Bind(TextBlock.TextProperty, new Binding("RoleError"));
+        // Only null hides the line, so an empty RoleError still shows it with its top margin.
+        roleError.Bind(Visual.IsVisibleProperty, new Binding("RoleError") { Converter = ObjectConverters.IsNotNull });
+        // Font size and color come from resource observables, so they follow theme changes.
+        roleError.Bind(TextBlock.FontSizeProperty, roleError.GetResourceObservable(SharedTokenKind.FontSizeSM));
+        roleError.Bind(TextBlock.ForegroundProperty, roleError.GetResourceObservable(SharedTokenKind.ColorError));
+        row.Children.Add(roleError);
+
+        return row;
+    }
+}
