@@ -35,6 +35,33 @@ namespace Planner.Contracts.Common {
     public T Or(T current) => IsSet ? _value : current;
   }
 
+  // lets code that only has a boxed Optional<T> ask whether it was set
+  public interface IOptional {
+    bool IsSet { get; }
+  }
+
+  // reads and writes Optional<T> as its plain value: a value read from JSON is set, even null
+  // (that clears); an unset one is left out of the JSON by OptionalJson.IgnoreUnset
+  public sealed class OptionalConverterFactory : JsonConverterFactory {
+    public override bool CanConvert(Type typeToConvert) =>
+      typeToConvert.IsGenericType && typeToConvert.GetGenericTypeDefinition() == typeof(Optional<>);
+
+    public override JsonConverter CreateConverter(Type typeToConvert, JsonSerializerOptions options) {
+      var converterType = typeof(OptionalConverter<>).MakeGenericType(typeToConvert.GetGenericArguments()[0]);
+      return (JsonConverter)Activator.CreateInstance(converterType)!;
+    }
+
+    private sealed class OptionalConverter<T> : JsonConverter<Optional<T>> {
+      public override bool HandleNull => true;
+
+      public override Optional<T> Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
+        Optional<T>.From(JsonSerializer.Deserialize<T>(ref reader, options)!);
+
+      public override void Write(Utf8JsonWriter writer, Optional<T> value, JsonSerializerOptions options) =>
+        JsonSerializer.Serialize(writer, value.Value, options);
+    }
+  }
+
   public static class OptionalJson {
     // skips Optional<T> properties that were never set
     public static void IgnoreUnset(JsonTypeInfo typeInfo) {
