@@ -15,11 +15,6 @@ namespace Planner.Client.Views;
 
 public partial class ProjectEditorView : UserControl
 {
-    public ProjectEditorView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// The resource is looked up on every access; if "HexBrush" is missing or not a converter,
     /// bindings get no converter.

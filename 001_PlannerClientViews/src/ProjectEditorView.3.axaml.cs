@@ -6,11 +6,6 @@ namespace Planner.Client.Views;
 
 public partial class ProjectEditorView : UserControl
 {
-    public ProjectEditorView()
-    {
-        InitializeComponent();
-    }
-
     private static class TextItemTemplates
     {
         public static readonly IDataTemplate First = new FuncDataTemplate<object>((_, _) => BuildText());

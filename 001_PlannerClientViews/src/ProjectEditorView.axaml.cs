@@ -13,8 +13,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using AtomUI.Desktop.Controls;
 using AtomUI.Theme;
-using AtomUI.Theme.Controls.SemanticColor;
-using AtomUI.Theme.Controls.Wave;
 using AtomUI.Theme.Resources;
 using Planner.Client.Controls;
 using Planner.Client.ViewModels;

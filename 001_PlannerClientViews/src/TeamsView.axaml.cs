@@ -5,6 +5,11 @@ namespace Planner.Client.Views;
 
 public partial class TeamsView : UserControl
 {
+    public TeamsView()
+    {
+        InitializeComponent();
+    }
+
     private async void OnArchiveConfirmed(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (DataContext is TeamsViewModel viewModel)

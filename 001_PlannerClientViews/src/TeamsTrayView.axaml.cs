@@ -3,9 +3,11 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Controls.Shapes;
 using AtomUI.Theme.Resources;
 using Planner.Client.Controls;
 using Planner.Client.ViewModels;
@@ -20,9 +22,80 @@ using PopupConfirmStatus = AtomUI.Desktop.Controls.PopupConfirmStatus;
 
 namespace Planner.Client.Views;
 
-public partial class TeamsView : UserControl
+public partial class TeamsTrayView : UserControl
 {
-    public TeamsView() => InitializeComponent();
+    /// <summary>The selected team: its colour, name and key.</summary>
+    private Control CreateHeader()
+    {
+        var team = (DataContext as TeamsViewModel)?.SelectedTeam;
+        return new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 6,
+            Children =
+            {
+                new Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center, Fill = team is null ? null : Brush.Parse(team.Color) },
+                new TextBlock { Text = team?.Name, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center },
+                new TextBlock { Text = team?.Key, Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center }
+            }
+        };
+    }
+
+    /// <summary>One team: colour, name, your membership and its members; the selected team's card is marked.</summary>
+    private Control CreateTeamCard(TeamListRow team)
+    {
+        var members = new StackPanel { Spacing = 4 };
+        foreach (var member in team.Members)
+        {
+            var row = BuildMemberRow();
+            row.DataContext = member;
+            members.Children.Add(row);
+        }
+        var title = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 6,
+            Children =
+            {
+                new Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center, Fill = Brush.Parse(team.Color) },
+                new TextBlock { Text = team.Name, FontWeight = FontWeight.SemiBold },
+                new TextBlock { Text = team.MembershipLabel, Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center }
+            }
+        };
+        return new Border
+        {
+            Background = Brushes.White,
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(10),
+            Margin = new Thickness(4),
+            BorderThickness = new Thickness(team.IsSelected ? 2 : 1),
+            BorderBrush = Brush.Parse(team.IsSelected ? "#1677FF" : "#E5E5E5"),
+            Child = new ScrollViewer { Content = new StackPanel { Spacing = 8, Children = { title, members } } }
+        };
+    }
+
+    private static Control BuildRoleOptionItem(TeamRoleOption? option) => new TextBlock { Text = option?.Label };
+
+    private async void OnRemoveMemberConfirmed(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { DataContext: TeamMemberRowViewModel row } && DataContext is TeamsViewModel viewModel)
+        {
+            await viewModel.RemoveMemberAsync(row);
+        }
+    }
+
+    /// <summary>Enter on an identity row switches to the next team, as the switch button does.</summary>
+    private void OnTeamIdentityKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter && DataContext is TeamsViewModel viewModel)
+        {
+            viewModel.SelectNextTeamCommand.Execute(null);
+            e.Handled = true;
+        }
+    }
+
+    /// <summary>A press on the reload button must not start a window drag.</summary>
+    private void OnAlphaButtonPointerPressed(object? sender, PointerPressedEventArgs e) => e.Handled = true;
 
     /// <summary>
     /// Every binding here is relative to the member item's DataContext, which the row inherits from

@@ -6,14 +6,14 @@ using Planner.Client.ViewModels;
 
 namespace Planner.Client.Views;
 
-public partial class TeamsView : UserControl
+public partial class TeamsTrayView : UserControl
 {
     /// <summary>
     /// Columns always rendered, whatever the team count.
     /// </summary>
     private const int MainColumnCount = 3;
 
-    public TeamsView()
+    public TeamsTrayView()
     {
         InitializeComponent();
 
