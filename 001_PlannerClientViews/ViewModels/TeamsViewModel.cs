@@ -71,6 +71,9 @@ public partial class TeamMemberRowViewModel : ObservableObject
 
     public UserSummary User { get; set; }
 
+    /// <summary>The row's person box lists only the row's own person.</summary>
+    public IReadOnlyList<UserSummary> People => [User];
+
     public TeamRoleOption? Role
     {
         get => SelectedRole;
