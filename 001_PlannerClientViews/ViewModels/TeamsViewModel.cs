@@ -94,7 +94,8 @@ public partial class TeamMemberRowViewModel : ObservableObject
 
     public bool IsRoleChanged => SelectedRole != _savedRole;
 
-    partial void OnSelectedRoleChanged(TeamRoleOption? value) => _owner.IsDirty |= IsRoleChanged;
+    /// <summary>A row's box pushes null when the view lets go of it; that is no edit.</summary>
+    partial void OnSelectedRoleChanged(TeamRoleOption? value) => _owner.IsDirty |= value is not null && IsRoleChanged;
 
     /// <summary>Saves the changed role; in the teams panel only while edit mode is on.</summary>
     [RelayCommand(CanExecute = nameof(CanSaveRole))]
