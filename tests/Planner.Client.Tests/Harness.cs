@@ -1,5 +1,10 @@
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using AtomUI.Desktop.Controls;
 using Microsoft.AspNetCore.Builder;
 using Planner.Client.Services;
 using Planner.Client.ViewModels;
@@ -57,6 +62,22 @@ public sealed class Harness : IAsyncDisposable
     {
         for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
         Assert.True(condition());
+    }
+
+    public static Avalonia.Controls.Window Show(Control view)
+    {
+        var window = new Avalonia.Controls.Window { Width = 1200, Height = 800, Content = view };
+        window.Show();
+        return window;
+    }
+
+    /// <summary>Clicks the confirm's content, then the prompt's button with that text.</summary>
+    public static void Answer(PopupConfirm confirm, string choice)
+    {
+        ((Control)confirm.Content!).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        var prompt = (Control)((Flyout)FlyoutBase.GetAttachedFlyout(confirm)!).Content!;
+        prompt.GetLogicalDescendants().OfType<Avalonia.Controls.Button>().Single(b => Equals(b.Content, choice))
+            .RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
     }
 
     public async ValueTask DisposeAsync()
