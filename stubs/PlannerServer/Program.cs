@@ -1,6 +1,8 @@
 // Stand-in for the Planner server: the REST API under /api that the Planner client calls, kept in
 // memory and seeded at start from seed.json (or the file given as --Data). It does the real work:
 // sign-in, rights, validation, issue keys, milestone counts and an event stream of changes.
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
@@ -41,7 +43,7 @@ public static class PlannerServerHost
             }
             return await next(context);
         });
-        secured.MapGet("/events", store.StreamEventsAsync);
+        secured.MapGet("/events", (HttpContext c) => store.StreamEventsAsync(c, app.Lifetime.ApplicationStopping));
         secured.MapGet("/users", (HttpContext c) => store.Run(c, _ => Results.Ok(store.Users.Select(u => u.Summary))));
         secured.MapPost("/users", (HttpContext c, UserPatch body) => store.Run(c, me => store.SaveUser(me, null, body)));
         secured.MapPatch("/users/{id:int}", (HttpContext c, int id, UserPatch body) => store.Run(c, me => store.SaveUser(me, id, body)));
@@ -71,6 +73,7 @@ public sealed class Seed
     public string ClientVersion { get; set; } = "1.0.0";
     public string ClientPackage { get; set; } = "";
     public string MinimumClientVersion { get; set; } = "1.0.0";
+    public string TokenSecret { get; set; } = "planner-stand-in";
     public List<User> Users { get; set; } = [];
     public List<Team> Teams { get; set; } = [];
     public List<Project> Projects { get; set; } = [];
@@ -152,7 +155,6 @@ public sealed class Refusal(int status, string message) : Exception(message)
 public sealed partial class Store(Seed seed)
 {
     private readonly Lock _gate = new();
-    private readonly Dictionary<string, int> _tokens = [];
     private readonly List<Channel<ChangeEvent>> _listeners = [];
 
     public Seed Seed { get; } = seed;
@@ -171,11 +173,18 @@ public sealed partial class Store(Seed seed)
         var header = context.Request.Headers.Authorization.ToString();
         lock (_gate)
         {
-            return header.StartsWith("Bearer ") && _tokens.TryGetValue(header[7..], out var id)
+            return header.StartsWith("Bearer ") && int.TryParse(header[7..].Split('.')[0], out var id) && header[7..] == Token(id)
                 ? Users.FirstOrDefault(u => u.Id == id && u.IsActive)
                 : null;
         }
     }
+
+    /// <summary>
+    /// A token signed with the seed's secret, so that it still holds when the server is started
+    /// again: the user's id and its HMAC.
+    /// </summary>
+    private string Token(int userId) =>
+        $"{userId}.{Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(Seed.TokenSecret), BitConverter.GetBytes(userId)))}";
 
     /// <summary>Runs one call under the store's lock; a Refusal becomes its status and message.</summary>
     public IResult Run(HttpContext? context, Func<User, IResult> call)
@@ -212,9 +221,7 @@ public sealed partial class Store(Seed seed)
         {
             throw new Refusal(403, "This account is inactive. Ask an administrator to reactivate it.");
         }
-        var token = Guid.NewGuid().ToString("N");
-        _tokens[token] = user.Id;
-        return Results.Ok(new SignInResponse(token, user.Summary));
+        return Results.Ok(new SignInResponse(Token(user.Id), user.Summary));
     }
 
     private static bool IsOrgAdmin(User user) => user.Role is "owner" or "admin";
@@ -463,20 +470,24 @@ public sealed partial class Store(Seed seed)
         foreach (var listener in _listeners) listener.Writer.TryWrite(new ChangeEvent(kind, id));
     }
 
-    /// <summary>Server-sent events: one "data:" line of JSON for each change, until the client leaves.</summary>
-    public async Task StreamEventsAsync(HttpContext context)
+    /// <summary>
+    /// Server-sent events: one "data:" line of JSON for each change, until the client leaves or the
+    /// server stops.
+    /// </summary>
+    public async Task StreamEventsAsync(HttpContext context, CancellationToken stopping)
     {
+        using var ends = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, stopping);
         var channel = Channel.CreateUnbounded<ChangeEvent>();
         lock (_gate) _listeners.Add(channel);
         try
         {
             context.Response.ContentType = "text/event-stream";
-            await context.Response.WriteAsync(": connected\n\n", context.RequestAborted);
-            await context.Response.Body.FlushAsync(context.RequestAborted);
-            await foreach (var change in channel.Reader.ReadAllAsync(context.RequestAborted))
+            await context.Response.WriteAsync(": connected\n\n", ends.Token);
+            await context.Response.Body.FlushAsync(ends.Token);
+            await foreach (var change in channel.Reader.ReadAllAsync(ends.Token))
             {
-                await context.Response.WriteAsync($"data: {JsonSerializer.Serialize(change, OptionalJson.CreateOptions())}\n\n", context.RequestAborted);
-                await context.Response.Body.FlushAsync(context.RequestAborted);
+                await context.Response.WriteAsync($"data: {JsonSerializer.Serialize(change, OptionalJson.CreateOptions())}\n\n", ends.Token);
+                await context.Response.Body.FlushAsync(ends.Token);
             }
         }
         catch (OperationCanceledException)
