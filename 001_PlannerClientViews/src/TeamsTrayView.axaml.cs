@@ -28,40 +28,19 @@ public partial class TeamsTrayView : UserControl
     private Control CreateHeader()
     {
         var team = (DataContext as TeamsViewModel)?.SelectedTeam;
-        return new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            Spacing = 6,
-            Children =
-            {
-                new Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center, Fill = team is null ? null : Brush.Parse(team.Color) },
-                new TextBlock { Text = team?.Name, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center },
-                new TextBlock { Text = team?.Key, Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center }
-            }
-        };
+        return TeamLine(team?.Color, team?.Name, team?.Key);
     }
 
     /// <summary>One team: colour, name, your membership and its members; the selected team's card is marked.</summary>
     private Control CreateTeamCard(TeamListRow team)
     {
-        var members = new StackPanel { Spacing = 4 };
+        var card = new StackPanel { Spacing = 8, Children = { TeamLine(team.Color, team.Name, team.MembershipLabel) } };
         foreach (var member in team.Members)
         {
             var row = BuildMemberRow();
             row.DataContext = member;
-            members.Children.Add(row);
+            card.Children.Add(row);
         }
-        var title = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            Spacing = 6,
-            Children =
-            {
-                new Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center, Fill = Brush.Parse(team.Color) },
-                new TextBlock { Text = team.Name, FontWeight = FontWeight.SemiBold },
-                new TextBlock { Text = team.MembershipLabel, Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center }
-            }
-        };
         return new Border
         {
             Background = Brushes.White,
@@ -70,9 +49,22 @@ public partial class TeamsTrayView : UserControl
             Margin = new Thickness(4),
             BorderThickness = new Thickness(team.IsSelected ? 2 : 1),
             BorderBrush = Brush.Parse(team.IsSelected ? "#1677FF" : "#E5E5E5"),
-            Child = new ScrollViewer { Content = new StackPanel { Spacing = 8, Children = { title, members } } }
+            Child = new ScrollViewer { Content = card }
         };
     }
+
+    /// <summary>A colour dot, a name and a caption beside it.</summary>
+    private static StackPanel TeamLine(string? color, string? name, string? caption) => new()
+    {
+        Orientation = Orientation.Horizontal,
+        Spacing = 6,
+        Children =
+        {
+            new Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center, Fill = color is null ? null : Brush.Parse(color) },
+            new TextBlock { Text = name, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center },
+            new TextBlock { Text = caption, Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center }
+        }
+    };
 
     private static Control BuildRoleOptionItem(TeamRoleOption? option) => new TextBlock { Text = option?.Label };
 
