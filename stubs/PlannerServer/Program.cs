@@ -16,7 +16,8 @@ public static class PlannerServerHost
 {
     /// <summary>
     /// Configuration: --urls, --Data (the seed file), --ClientVersion and --ClientPackage (the
-    /// client release it advertises and serves; the seed file's values otherwise).
+    /// client release it advertises and serves), --MinimumClientVersion (older clients cannot sign
+    /// in); the seed file's values otherwise.
     /// </summary>
     public static WebApplication Build(string[] args)
     {
@@ -26,6 +27,7 @@ public static class PlannerServerHost
         var app = builder.Build();
         var dataFile = app.Configuration["Data"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
         var store = new Store(JsonSerializer.Deserialize<Seed>(File.ReadAllText(dataFile), OptionalJson.CreateOptions())!);
+        store.Seed.MinimumClientVersion = app.Configuration["MinimumClientVersion"] ?? store.Seed.MinimumClientVersion;
         var release = app.Configuration["ClientVersion"] ?? store.Seed.ClientVersion;
         var package = app.Configuration["ClientPackage"]
             ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(dataFile))!, store.Seed.ClientPackage);
