@@ -140,12 +140,18 @@ public partial class UsersViewModel : ObservableObject
     {
         await RunAsync(async () =>
         {
-            _users = await Api.GetAsync<List<UserSummary>>("api/users");
-            _teams = await Api.GetAsync<List<TeamDto>>("api/teams");
-            Filter();
-            if (_selected is not null) Edit(_users.FirstOrDefault(u => u.Id == _selected.Id));
+            await FetchAsync();
             return null;
         });
+    }
+
+    /// <summary>The people and teams as the server has them; the edited account stays selected.</summary>
+    private async Task FetchAsync()
+    {
+        _users = await Api.GetAsync<List<UserSummary>>("api/users");
+        _teams = await Api.GetAsync<List<TeamDto>>("api/teams");
+        Filter();
+        if (_selected is not null) Edit(_users.FirstOrDefault(u => u.Id == _selected.Id));
     }
 
     /// <summary>By name or email, ignoring case.</summary>
@@ -247,10 +253,7 @@ public partial class UsersViewModel : ObservableObject
                 else await Api.PutAsync<TeamDto>(path, new MemberRole(row.SelectedRole));
                 row.SavedRole = row.SelectedRole;
             }
-            _users = await Api.GetAsync<List<UserSummary>>("api/users");
-            _teams = await Api.GetAsync<List<TeamDto>>("api/teams");
-            Filter();
-            Edit(saved);
+            await FetchAsync();
             return $"Saved {saved.DisplayName}.";
         });
     }
