@@ -6,7 +6,8 @@ namespace Planner.Client.Services;
 public sealed class ClientSettings
 {
     public static string FilePath { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Planner", "settings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+        "Planner", "settings.json");
 
     public string? Server { get; set; }
 

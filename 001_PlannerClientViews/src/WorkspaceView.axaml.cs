@@ -19,7 +19,7 @@ public partial class WorkspaceView : UserControl
         var window = new Window
         {
             Title = "Teams",
-            Width = 900,
+            Width = 1280,
             Height = 460,
             SystemDecorations = SystemDecorations.None,
             Content = new TeamsTrayView { DataContext = teams }
