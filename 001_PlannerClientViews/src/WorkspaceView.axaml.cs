@@ -11,7 +11,7 @@ public partial class WorkspaceView : UserControl
         InitializeComponent();
     }
 
-    /// <summary>Opens the compact teams panel in a small window of its own, without system decorations.</summary>
+    /// <summary>Opens the compact teams panel in a window of its own, without system decorations.</summary>
     private async void OnTeamsPanelClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not WorkspaceViewModel workspace) return;
