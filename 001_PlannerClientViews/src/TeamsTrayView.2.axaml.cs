@@ -23,8 +23,16 @@ public partial class TeamsTrayView : UserControl
         ReloadButton.PointerPressed += OnAlphaButtonPointerPressed;
     }
 
+    /// <summary>The view model whose SelectedTeamChanged this view listens to.</summary>
+    private TeamsViewModel? _subscribedViewModel;
+
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
+        if (_subscribedViewModel is not null)
+        {
+            _subscribedViewModel.SelectedTeamChanged -= OnSelectedTeamChanged;
+        }
+        _subscribedViewModel = DataContext as TeamsViewModel;
         if (DataContext is TeamsViewModel viewModel)
         {
             viewModel.SelectedTeamChanged += OnSelectedTeamChanged;
